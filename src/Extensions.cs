@@ -1,0 +1,14 @@
+using System;
+using System.IO;
+
+namespace EDODB
+{
+	
+    internal static class Extensions
+    {
+        internal static string FileNameForSignature(string fileName, int? index = null)
+        {
+            return Path.GetFileNameWithoutExtension(fileName) + "_SGN" + (index.HasValue ? index.ToString() : String.Empty) + ".sgn";
+        }
+    }
+}
