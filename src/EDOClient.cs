@@ -1,9 +1,9 @@
-using Syletro.Eds.Api;
+using Korus.Eds.Api;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Syletro.Eds.Core;
+using Korus.Eds.Core;
 using System.Runtime.InteropServices;
 using EDODB.CertificateManager;
 using EDOCon;
@@ -14,7 +14,7 @@ namespace EDODB
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     [ProgId("EDODB.EDOClient")]
     [ComVisible(true)]
-    public  class EDOClient:IEDOClient
+    public  class EDOClient:IEDOClient, IOutputDocument
     {
         protected ComClient Client;
         private AutosignerTickets _autosigner;
@@ -190,6 +190,27 @@ namespace EDODB
                 Logger.Instance.Error(string.Format("Login error {0}  stack {1} ", e.Message, e.StackTrace));
             }
             CheckLicenses();
+        }
+
+        public virtual EDOCompany[] GetActiveContragents()
+        {
+            return Client.ContragentList().Select(c => new EDOCompany(c)).ToArray();
+        }
+
+        public virtual EDODocument AddDocumentToDrafts(string inn, string kpp, string number, string filepath)
+        {
+            var content = File.ReadAllBytes(filepath);
+            var contragent = Client.FindCompany(inn, null, kpp);
+            return GetDocument(Client.DraftCreate(contragent.Id, "DOCUMENT", number, Path.GetFileName(filepath), content).Id);
+        }
+
+        public virtual EDODocument SendDocumentToContragent(string inn, string kpp, string number, string fullfilename, string typeCode = "DOCUMENT", bool requestSign = false)
+        {
+            var content = File.ReadAllBytes(fullfilename);
+            var contragent = Client.FindCompany(inn, null, kpp);
+            var draft = Client.DraftCreate(contragent.Id, typeCode, number, Path.GetFileName(fullfilename), content);
+            Client.DocumentSend(draft.Id, requestSign);
+            return GetDocument(draft.Id);
         }
 
         public void SetBaseUrl(string url)

@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using Syletro.Eds.Api;
-using Syletro.Eds.Core;
+using Korus.Eds.Api;
+using Korus.Eds.Core;
 using EDODB.CertificateManager;
 using EDOCon;
 
@@ -182,7 +182,7 @@ namespace EDODB
             {
                 throw new Exception("Недопустимое имя файла документа: " + Filename);
             }
-            var fileStream = new FileStream(path + @"\" + fileName, FileMode.CreateNew);
+            var fileStream = new FileStream(Path.Combine(path, fileName), FileMode.CreateNew);
             fileStream.Write(Content, 0, Content.Length);
             fileStream.Close();
         }

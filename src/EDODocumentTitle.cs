@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Syletro.Eds.Api;
+using Korus.Eds.Api;
 
 namespace EDODB
 {
@@ -52,8 +52,8 @@ namespace EDODB
             Number = (string)dataRow[3];
             Date = (DateTime)dataRow[4];
             Created = (DateTime)dataRow[5];
-            SendDate = (DateTime?)dataRow[6];
-            ReceiveDate = (DateTime?)dataRow[7];
+            SendDate = dataRow[6] as DateTime?;
+            ReceiveDate = dataRow[7] as DateTime?;
             StatusChanged = (DateTime)dataRow[8];
             SenderId = (long)dataRow[9];
             SenderInn = (string)dataRow[10];     

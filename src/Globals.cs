@@ -10,7 +10,7 @@ namespace EDODB
         {
             get
             {
-                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
             }
         }
 

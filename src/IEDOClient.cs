@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using EDODB.Api.ClientApi;
 using EDODB.CertificateManager;
-using EDODB.EDO;
 
 namespace EDODB
 {

@@ -1,6 +1,5 @@
 using System;   
 using System.Runtime.InteropServices;
-using EDO;
 using System.Security.Cryptography.X509Certificates;
 using EDODB.CertificateManager;
 

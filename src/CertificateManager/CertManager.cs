@@ -380,7 +380,6 @@ namespace EDODB.CertificateManager
 			X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
 			store.Open(OpenFlags.OpenExistingOnly);
 			X509Certificate2Collection pp = store.Certificates;
-			store.Close();
             certsLst = new List<Cert>();
             
 			foreach (X509Certificate2 cert in pp)
@@ -390,6 +389,7 @@ namespace EDODB.CertificateManager
 					certsLst.Add(c);
 
 			}
+			store.Close();
 			Certificates = certsLst.ToArray();
 		}
 

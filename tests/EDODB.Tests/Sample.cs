@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using Korus.Eds.Api;
+using Xunit;
+
+namespace EDODB.Tests
+{
+    /// <summary>A fresh copy of the stand-in server's sample state, and clients connected to it.</summary>
+    internal static class Sample
+    {
+        public const string Thumbprint = "FB06678F02021781758E3B101BBBB562ACA26230";
+
+        public static string AssemblyFolder
+        {
+            get { return Path.GetDirectoryName(typeof(EDOClient).Assembly.Location); }
+        }
+
+        public static string Server()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "edodb-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", "state.xml"), Path.Combine(folder, "state.xml"));
+            return folder;
+        }
+
+        /// <summary>Logs in as the COM host does; the licence check refuses (no key exists), the client stays connected.</summary>
+        public static T Connect<T>(string server, string login = "romashka") where T : EDOClient, new()
+        {
+            var client = new T();
+            client.SetBaseUrl(server);
+            var e = Assert.Throws<Exception>(() => client.Login(login, login));
+            Assert.StartsWith("Не найдено ни одной лицензии, либо лицензии повреждены.", e.Message);
+            return client;
+        }
+
+        /// <summary>The server's side, to see what reached it.</summary>
+        public static ComClient Operator(string server)
+        {
+            var client = new ComClient();
+            client.SetBaseUrl(server);
+            client.Login("romashka", "romashka");
+            return client;
+        }
+
+        public static string Log()
+        {
+            NLog.LogManager.Flush();
+            return File.ReadAllText(Path.Combine(AssemblyFolder, "Log", DateTime.Today.ToString("yyyy_MM_dd") + ".txt"));
+        }
+    }
+}
