@@ -219,7 +219,7 @@ namespace EDODB
                         switch (TypeName.ToUpper())
                         {
                             case "АКТ О ВЫПОЛНЕНИИ РАБОТ (ОКАЗАНИИ УСЛУГ)":
-                                acceptSignedContent = SignedContentForAct(cert, new AcceptanceCertificateAcceptInfo());
+                                acceptSignedContent = SignedContentForAct(cert, null);
                                 break;
                             case "ТОВАРНАЯ НАКЛАДНАЯ":
                                 acceptSignedContent = SignedContentForTorg12(cert, new Torg12AcceptInfo());
@@ -269,7 +269,7 @@ namespace EDODB
                     case "ТОВАРНАЯ НАКЛАДНАЯ":
                         return SignTorg12 (new Torg12AcceptInfo());
                     case "АКТ О ВЫПОЛНЕНИИ РАБОТ (ОКАЗАНИИ УСЛУГ)":
-                        return SignAct (new AcceptanceCertificateAcceptInfo());
+                        return SignAct (null);
                     case "СЧЕТ-ФАКТУРА":
                         return SignDefault(thumbPrint);
                     default:

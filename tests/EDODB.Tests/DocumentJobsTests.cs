@@ -70,7 +70,10 @@ namespace EDODB.Tests
             Assert.Equal("OK", document.Sign());
             Assert.Equal("Подписан", document.StatusName);
             Assert.Equal("None", document.ActionsString);
-            Assert.Equal(tickets, Sample.Operator(_server).TicketsGet(id).Length);
+            var kept = Sample.Operator(_server).TicketsGet(id);
+            Assert.Equal(tickets, kept.Length);
+            if (tickets > 0)
+                Assert.Contains("Фамилия=\"Иванов\"", Encoding.UTF8.GetString(kept.Last().Content.Content));
         }
 
         [Fact]

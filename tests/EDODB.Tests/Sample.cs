@@ -17,7 +17,7 @@ namespace EDODB.Tests
 
         public static string Server()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "edodb-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servers", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", "state.xml"), Path.Combine(folder, "state.xml"));
             return folder;
