@@ -74,7 +74,7 @@ namespace Korus.Eds.Api
 
         public Company FindCompany(string inn, string name, string kpp)
         {
-            return Read(s => FindCompany(s, c => c.Inn == inn && (kpp == null || c.Kpp == kpp) && (name == null || c.Name == name),
+            return Read(s => FindCompany(s, c => c.Inn == inn && (kpp == null || c.Kpp == kpp),
                 "ИНН/КПП " + inn + "/" + kpp));
         }
 
