@@ -169,8 +169,8 @@ namespace EDODB
 
         public void SaveProtocol(string fullfilename)
         {
-            var fileStream = new FileStream(fullfilename, FileMode.CreateNew);
             var fi = _Client.DocumentProtocol(Id);
+            var fileStream = new FileStream(fullfilename, FileMode.CreateNew);
            
             fileStream.Write(fi.Content, 0, fi.Content.Length);
             fileStream.Close();
@@ -311,7 +311,7 @@ namespace EDODB
             signedContentWithTicket.SignerCode = _Iuedo;
             signedContentWithTicket.Uuid = cert.Thumbprint;
             signedContentWithTicket.Ticket = acceptSignedContent;
-            signedContentWithTicket.TicketType = TransportDocumentType.InvoiceAccept;
+            signedContentWithTicket.TicketType = TransportDocumentType.InvoiceActAccept;
             return signedContentWithTicket;
 
         }
@@ -329,7 +329,7 @@ namespace EDODB
             signedContentWithTicket.SignerCode = _Iuedo;
             signedContentWithTicket.Uuid = cert.Thumbprint;
             signedContentWithTicket.Ticket = acceptSignedContent;
-            signedContentWithTicket.TicketType = TransportDocumentType.InvoiceActAccept;
+            signedContentWithTicket.TicketType = TransportDocumentType.InvoiceAccept;
             return signedContentWithTicket;
 
         }

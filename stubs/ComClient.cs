@@ -3,7 +3,8 @@
 // there (ServerState). Every call reads that file and every change writes it back, under one lock:
 // the auto-signer calls from its own thread. SetProxy only keeps its settings: the folder transport
 // has no use for them. Signatures are detached CMS (SignedCms) made with a certificate from the
-// CurrentUser "MY" store; the server checks each one against what it signs.
+// CurrentUser "MY" store; the server checks each one against what it signs,
+// and the type of a ticket sent with a signature against the document (InvoiceActAccept for an ACT).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -154,7 +155,11 @@ namespace Korus.Eds.Api
                 Verify(d.Content.Content, signature.Content);
                 d.Signs.Add(new DocumentSign { Filename = d.Content.Filename, Image = signature.Content });
                 if (signature.Ticket != null)
+                {
+                    if ((signature.TicketType == TransportDocumentType.InvoiceActAccept) != (d.TypeCode == "ACT"))
+                        throw new Exception("Квитанция " + signature.TicketType + " не подходит к документу " + d.TypeCode);
                     AddTicket(s, d, signature.Ticket);
+                }
                 Move(d, "Подписан", Actions.None, true);
             });
         }

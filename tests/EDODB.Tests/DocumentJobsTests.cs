@@ -141,6 +141,10 @@ namespace EDODB.Tests
             Assert.Equal(document.Content, File.ReadAllBytes(Path.Combine(folder, "ON_NSCHFDOPPR_15.xml")));
             Assert.Contains("СЧЕТ-ФАКТУРА № 15", File.ReadAllText(protocol));
             Assert.Throws<IOException>(() => document.Save(file));
+
+            _client.SetBaseUrl(Path.Combine(_server, "unreachable"));
+            Assert.ThrowsAny<Exception>(() => document.SaveProtocol(file + ".protocol"));
+            Assert.False(File.Exists(file + ".protocol"));
         }
 
         private long[] Ids(string inn, string kpp, string folder, string typeName)
