@@ -67,10 +67,10 @@ namespace EDODB
             {
                 try
                 {
-                    var countTickets = _client.TicketGetUnreplied();
-                    for (var i = 0; i < countTickets.Count(); i++)
+                    var tickets = _client.TicketGetUnreplied();
+                    for (var i = 0; i < tickets.Count(); i++)
                     {
-                        SignTicket(countTickets[i]);
+                        SignTicket(tickets[i]);
                     }
                 }
                 catch (System.Exception e) {

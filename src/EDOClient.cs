@@ -68,11 +68,11 @@ namespace EDODB
 
         public virtual EDODocument GetDocument(long id)
         {
-            var dd = Client.Document(id);
+            var document = Client.Document(id);
 
-            if (dd == null)
+            if (document == null)
                 throw new Exception("Не удалость получить документ от сервера с id = "+ id);
-           return new EDODocument(dd, Client,Iuedo);
+           return new EDODocument(document, Client,Iuedo);
 
         }
 
@@ -84,45 +84,45 @@ namespace EDODB
         public virtual EDODocumentTitle[] GetDocumentsList(string contragentInn, string contragentKpp, 
             string folder, string typeName, string status, DateTime? rStartDate, DateTime? rEndDate)
         {
-            var apiDocument = new ApiDocumentFilter();
+            var filter = new ApiDocumentFilter();
             if (!string.IsNullOrEmpty(contragentInn) && !string.IsNullOrEmpty(contragentKpp))
             {
-                apiDocument.ParticipantId = Client.FindCompany(contragentInn, null, contragentKpp).Id;
+                filter.ParticipantId = Client.FindCompany(contragentInn, null, contragentKpp).Id;
             }
             switch (folder.ToUpper())
             {
                 case "IN":
-                    apiDocument.Folder = DocumentFolder.In;
+                    filter.Folder = DocumentFolder.In;
                     break;
                 case "OUT":
-                    apiDocument.Folder = DocumentFolder.Out;
+                    filter.Folder = DocumentFolder.Out;
                     break;
                 case "ONPROCESS":
-                    apiDocument.Folder = DocumentFolder.OnProcess;
+                    filter.Folder = DocumentFolder.OnProcess;
                     break;
                 case "DRAFT":
-                    apiDocument.Folder = DocumentFolder.Draft;
+                    filter.Folder = DocumentFolder.Draft;
                     break;
                 case "PROCESSED":
-                    apiDocument.Folder = DocumentFolder.Processed;
+                    filter.Folder = DocumentFolder.Processed;
                     break;
             }
 
             switch (typeName.ToUpper())
             {
                 case "СЧЕТ-ФАКТУРА":
-                    apiDocument.DocumentTypeCode = "SF";
+                    filter.DocumentTypeCode = "SF";
                     break;
                 case "ТОВАРНАЯ НАКЛАДНАЯ":
-                    apiDocument.DocumentTypeCode = "WAYBILL";
+                    filter.DocumentTypeCode = "WAYBILL";
                     break;
             }
 
-            var aa = Client.DocumentList(apiDocument);
+            var documents = Client.DocumentList(filter);
             var doclist = new List<EDODocumentTitle>();
-            for (var i = 0; i < aa.Count(); i++)
+            for (var i = 0; i < documents.Count(); i++)
             {
-                var document = aa[i];
+                var document = documents[i];
                 var edoTitle = new EDODocumentTitle
                 {
                     Date = document.Date,
@@ -143,23 +143,23 @@ namespace EDODB
 
         public virtual  EDODocumentRelation[] GetDocumentRelation(long docId)
         {
-                var aa = Client.Document(docId);
+                var document = Client.Document(docId);
 
-                if (aa.Relations != null)
+                if (document.Relations != null)
                 {
-                    var slist = new List<EDODocumentRelation>();
-                    foreach (var documentRelation in aa.Relations)
+                    var relations = new List<EDODocumentRelation>();
+                    foreach (var documentRelation in document.Relations)
                     {
-                        var edoTitle = new EDODocumentRelation
+                        var edoRelation = new EDODocumentRelation
                         {
                             Id = documentRelation.Id,
                             ParentId = documentRelation.ParentId,
                             RelationType = documentRelation.Relation.ToString(),
                             Description = documentRelation.Description
                         };
-                        slist.Add(edoTitle);
+                        relations.Add(edoRelation);
                     }
-                    return slist.ToArray();
+                    return relations.ToArray();
                 }
                 
                 return null; 
@@ -173,13 +173,12 @@ namespace EDODB
             var clientId = user.ClientId;
             if (clientId.HasValue)
             {
-                Company cmp = null;
-                    cmp = Client.Company(clientId.Value);
-                    Id = cmp.Id;
-                    Inn = cmp.Inn;
-                    Kpp = cmp.Kpp;
-                    Orgname = cmp.Name;
-                    Iuedo = cmp.Code;
+                    var company = Client.Company(clientId.Value);
+                    Id = company.Id;
+                    Inn = company.Inn;
+                    Kpp = company.Kpp;
+                    Orgname = company.Name;
+                    Iuedo = company.Code;
               }
             try
             {
