@@ -73,7 +73,7 @@ namespace EDODB
             get
             {
                 if(Filename.ToUpper().Contains(".XML"))
-                     return System.Text.Encoding.GetEncoding(1251).GetString(Content);
+                     return Encoding.GetEncoding(1251).GetString(Content);
                   return null;
             }
         }
@@ -169,10 +169,10 @@ namespace EDODB
 
         public void SaveProtocol(string fullfilename)
         {
-            var fi = _Client.DocumentProtocol(Id);
+            var protocol = _Client.DocumentProtocol(Id);
             var fileStream = new FileStream(fullfilename, FileMode.CreateNew);
            
-            fileStream.Write(fi.Content, 0, fi.Content.Length);
+            fileStream.Write(protocol.Content, 0, protocol.Content.Length);
             fileStream.Close();
         }
         public void SaveTo(string path)
@@ -194,14 +194,13 @@ namespace EDODB
 
         private void DocumentRequestClarification(string comment)
         {
-            var thumbPrint = _Thumbprint;
             var certs = new Certs();
-            var cert = certs.FindCert(thumbPrint);
+            var cert = certs.FindCert(_Thumbprint);
             var rejectfilecontent = _Client.TicketCreateClarification(Id,comment);
 
-            var acceptSignedContent = new SignedContent { Content = rejectfilecontent.Content, Filename = rejectfilecontent.Filename, MimeType = rejectfilecontent.MimeType };
-            acceptSignedContent.Signature = _Client.CreateSignature(acceptSignedContent.Content, cert.Thumbprint);
-            _Client.DocumentRequestClarification(Id, acceptSignedContent);
+            var clarificationSignedContent = new SignedContent { Content = rejectfilecontent.Content, Filename = rejectfilecontent.Filename, MimeType = rejectfilecontent.MimeType };
+            clarificationSignedContent.Signature = _Client.CreateSignature(clarificationSignedContent.Content, cert.Thumbprint);
+            _Client.DocumentRequestClarification(Id, clarificationSignedContent);
         }
           /// <summary>
         /// Принятие документа.
@@ -302,12 +301,11 @@ namespace EDODB
         /// <returns>Подпись с квитанцией</returns>
         private SignatureWithTicket SignatureWithTicketForAct(AcceptanceCertificateAcceptInfo acceptInfo)
         {
-            var content = Content;
             var signedContentWithTicket = new SignatureWithTicket();
             var certs = new Certs();
             var cert = certs.FindCert(_Thumbprint);
             var acceptSignedContent = SignedContentForAct(cert, acceptInfo);
-            signedContentWithTicket.Content = _Client.CreateSignature(content, cert.Thumbprint);
+            signedContentWithTicket.Content = _Client.CreateSignature(Content, cert.Thumbprint);
             signedContentWithTicket.SignerCode = _Iuedo;
             signedContentWithTicket.Uuid = cert.Thumbprint;
             signedContentWithTicket.Ticket = acceptSignedContent;
@@ -322,10 +320,9 @@ namespace EDODB
         {
             var certs = new Certs();
             var cert = certs.FindCert(_Thumbprint);
-            var content = Content;
             var signedContentWithTicket = new SignatureWithTicket();
             var acceptSignedContent = SignedContentForTorg12(cert, acceptInfo);
-            signedContentWithTicket.Content = _Client.CreateSignature(content, cert.Thumbprint);
+            signedContentWithTicket.Content = _Client.CreateSignature(Content, cert.Thumbprint);
             signedContentWithTicket.SignerCode = _Iuedo;
             signedContentWithTicket.Uuid = cert.Thumbprint;
             signedContentWithTicket.Ticket = acceptSignedContent;
