@@ -38,7 +38,6 @@ namespace EDODB
             ReceiverId = document.ReceiverId;
             ReceiverName = document.ReceiverName;
             IsDocflowCompleted = document.IsDocflowCompleted;
-            TotalSum = document.TotalSum;
             VatSum = document.VatSum;
             NetSum = document.NetSum;
             
@@ -63,22 +62,16 @@ namespace EDODB
             ReceiverName = (string) dataRow[14];
             StatusName = (string) dataRow[15];
             Description = (string) dataRow[16];
-            decimal? tmpsum;
             if (((string)dataRow[17]).Count() != 0)
-            { tmpsum = Decimal.Parse((string)dataRow[17]); }
-            else { tmpsum = null; }
-            TotalSum = tmpsum;
-            decimal? tmpsum1;
+            { TotalSum = Decimal.Parse((string)dataRow[17]); }
+            else { TotalSum = null; }
             if (((string)dataRow[18]).Count() != 0)
-            { tmpsum1 = Decimal.Parse((string)dataRow[18]); }
-            else { tmpsum1 = null; }
-            VatSum = tmpsum1;
+            { VatSum = Decimal.Parse((string)dataRow[18]); }
+            else { VatSum = null; }
 
-            decimal? tmpsum2;
             if (((string)dataRow[19]).Count() != 0)
-            { tmpsum2 = Decimal.Parse((string)dataRow[19]); }
-            else { tmpsum2 = null; }
-            NetSum = tmpsum2;
+            { NetSum = Decimal.Parse((string)dataRow[19]); }
+            else { NetSum = null; }
             ActionsString = (string)dataRow[20];
             IsDocflowCompleted = (bool)dataRow[21];
             Direction =(string) dataRow[23];
@@ -93,13 +86,12 @@ namespace EDODB
         {
             get
             {
-                var ls = new List<string>();
-                var aa =ActionsString.Split(new char[]{','});
-                foreach (var s in aa)
+                var actions = new List<string>();
+                foreach (var s in ActionsString.Split(new char[]{','}))
                 {
-                    ls.Add(s.Trim());
+                    actions.Add(s.Trim());
                 }
-                return ls.ToArray();
+                return actions.ToArray();
             }
         }
 
