@@ -61,8 +61,7 @@ namespace EDODB
         {
             get
             {
-                string root0 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return root0;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             }
         }
     }

@@ -127,12 +127,12 @@ namespace EDODB.CertificateManager
         public static Cert Deserialize(string fname)
         {
             //десериализуем
-            FileStream gFs = new FileStream(fname, FileMode.Open);
+            FileStream fileStream = new FileStream(fname, FileMode.Open);
             BinaryFormatter binFormat = new BinaryFormatter();
             binFormat.Binder = new CertBinder();
-            Cert sx = (Cert)binFormat.Deserialize(gFs);
-           gFs.Close();
-            return sx;
+            Cert cert = (Cert)binFormat.Deserialize(fileStream);
+           fileStream.Close();
+            return cert;
 
         }
 
@@ -156,9 +156,9 @@ namespace EDODB.CertificateManager
                 File.Delete(conFile);
             }
 
-            FileStream gFs = new FileStream(conFile, FileMode.Create);
-            binFormat.Serialize(gFs, this);
-            gFs.Close();
+            FileStream fileStream = new FileStream(conFile, FileMode.Create);
+            binFormat.Serialize(fileStream, this);
+            fileStream.Close();
 
         }
         [Serializable]
@@ -379,10 +379,10 @@ namespace EDODB.CertificateManager
 			
 			X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
 			store.Open(OpenFlags.OpenExistingOnly);
-			X509Certificate2Collection pp = store.Certificates;
+			X509Certificate2Collection certificates = store.Certificates;
             certsLst = new List<Cert>();
             
-			foreach (X509Certificate2 cert in pp)
+			foreach (X509Certificate2 cert in certificates)
 			{
                 Cert c = new Cert(cert);
                 if (c.hasprivatekay)
