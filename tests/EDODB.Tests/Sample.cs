@@ -3,6 +3,9 @@ using System.IO;
 using Korus.Eds.Api;
 using Xunit;
 
+// The library's log, licence folder and NLog set-up are shared by the whole process, and the COM host calls one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EDODB.Tests
 {
     /// <summary>A fresh copy of the stand-in server's sample state, and clients connected to it.</summary>
